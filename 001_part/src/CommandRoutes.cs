@@ -3,7 +3,9 @@ using System.Threading.Tasks;
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
+using GarraDex.Logging;
 using Newtonsoft.Json;
+using GarraDex.WebSockets;
 using Newtonsoft.Json.Linq;
 
 /// <summary>

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
+using GarraDex.Logging;
 using GarraDex.Api.Models;
 using Newtonsoft.Json;
 

@@ -8,7 +8,7 @@ using GarraDex.Api.Models;
 using UnityEngine;
 using GarraDex.WebSockets;
 
-public class ScanRoutes : WebApiController
+public partial class ScanRoutes : WebApiController
 {
 	public static void Initialize(string persistentRoot)
 	{

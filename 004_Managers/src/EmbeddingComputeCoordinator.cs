@@ -3,7 +3,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Logger = global::LogManager;
+using GarraDex.Logging;
+using Logger = GarraDex.Logging.LogManager;
 
 
 /// <summary>

@@ -4,7 +4,8 @@ using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
 
-using Logger = global::LogManager;
+using GarraDex.Logging;
+using Logger = GarraDex.Logging.LogManager;
 
 
 /// <summary>

@@ -332,12 +332,12 @@ public static class ProjectApplier
         if (dto.hsl != null)
         {
             // Each missing HSL field takes a neutral value: hue 0, saturation 1, lightness 0,
-            // colorize 0.
+            // colorize off.
             ContentHslData hsl = ContentHslData.Neutral();
             hsl.hueDeg = dto.hsl.hueDeg ?? 0f;
             hsl.sat = dto.hsl.sat ?? 1f;
             hsl.light = dto.hsl.light ?? 0f;
-            hsl.colorize = dto.hsl.colorize ?? 0f;
+            hsl.colorize = dto.hsl.colorize ?? false;
             content.SetHslData(hsl, saveToModel: true);
         }
     }

@@ -1,0 +1,1 @@
+public enum BlendMode { Normal, Add, Multiply, Screen, Overlay }

@@ -1,0 +1,5 @@
+public interface IDisplayWindowRouter
+{
+    bool IsSupported { get; }
+    bool TryRouteMainWindowToDisplay(int displayIndex);
+}
