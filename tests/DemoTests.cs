@@ -13,6 +13,7 @@ public class DemoTests
     [Fact]
     public void DemoSpawnerBuildsTheDemoScene()
     {
+        Harness.Start();
         var mgr = Object.FindFirstObjectByType<ContentSceneManager>();
         var previousScan = mgr.SceneData.scanTexture;
         var previousDepth = mgr.SceneData.depthTexture;
@@ -65,6 +66,7 @@ public class DemoTests
     [Fact]
     public void CursorCrosshairDrawsTwoLinesOnTheCanvas()
     {
+        Harness.Start();
         var crosshair = new CursorCrosshair();
         var lines = Object.FindObjectsOfType<Image>(true);
         var vertical = lines.Single(i => i.gameObject.name == "VerticalLine");
@@ -104,6 +106,7 @@ public class DemoTests
     [Fact]
     public void CursorCrosshairWithoutCanvasDoesNothing()
     {
+        Harness.Start();
         var canvas = GameObject.Find("Canvas");
         canvas.name = "NotTheCanvas";
         var images = Object.FindObjectsOfType<Image>(true).Length;
@@ -131,6 +134,7 @@ public class DemoTests
     [Fact]
     public void WindowRouterOnThisPlatformIsTheNoOp()
     {
+        Harness.Start();
         Assert.False(DisplayWindowRouter.Instance.IsSupported);
         Assert.False(DisplayWindowRouter.Instance.TryRouteMainWindowToDisplay(1));
     }

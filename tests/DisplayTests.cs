@@ -30,6 +30,7 @@ public class DisplayTests
     [Fact]
     public void GetInfoReportsTheDisplayAndTheModeEachCommandSets()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
         var info = Harness.Execute("display.getInfo");
         Assert.True(info.ok);
@@ -51,6 +52,7 @@ public class DisplayTests
     [Fact]
     public void AddingContentSwitchesToTheContentCamera()
     {
+        Harness.Start();
         var cleared = GarraDexApi.Instance.DisplayClear();
         Assert.True(cleared.ok, cleared.error);
         var mgr = UnityEngine.Object.FindFirstObjectByType<ContentSceneManager>();
@@ -71,6 +73,7 @@ public class DisplayTests
     [Fact]
     public void PreviewFrameIsTheShownPictureScaledDown()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
         try
         {
@@ -111,6 +114,7 @@ public class DisplayTests
     [Fact]
     public void DisplayErrorPaths()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
         try
         {

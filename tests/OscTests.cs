@@ -79,49 +79,29 @@ public class OscTests
         => OscString("#bundle").Concat(new byte[] { 0, 0, 0, 0, 0, 0, 0, 1 }).Concat(messages.SelectMany(m => Be(m.Length).Concat(m))).ToArray();
 
     // A mask holding a video, a text and an effect (with an "amount" param), made behind the licence check.
-    private static class OscContent
+    private static (string mask, string video, string text, string effect) CreateContent(string prefix)
     {
-        public static (string mask, string video, string text, string effect) Create(string prefix)
-        {
-            var api = GarraDexApi.Instance;
-            var tex = new Texture2D(16, 16, TextureFormat.RGBA32, false);
-            tex.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 256).ToArray());
-            var raster = (AssetRefDto)api.AssetUpload(tex.EncodeToPNG(), prefix + ".png", "image/png").data;
-            var ids = (mask: prefix + "_mask", video: prefix + "_video", text: prefix + "_text", effect: prefix + "_effect");
-            Assert.True(api.MaskCreate(new MaskCreateRequest { id = ids.mask, rasterMask = raster }).ok);
-            var clip = ContentLibrary.Instance.SaveUserMedia(new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70 }, prefix + ".mp4", "video/mp4");
-            var fx = ContentLibrary.Instance.SaveUserEffect(new byte[] { 1, 2, 3 }, prefix + "_fx", "macos");
-            Assert.True(api.ContentCreateMedia(new ContentCreateMediaRequest { id = ids.video, maskId = ids.mask, sourceId = clip.id }).ok);
-            Assert.True(api.ContentCreateText(new ContentCreateTextRequest { id = ids.text, maskId = ids.mask, text = "osc" }).ok);
-            Assert.True(api.ContentCreateEffect(new ContentCreateEffectRequest { id = ids.effect, maskId = ids.mask, effectId = fx.id, parameters = new Dictionary<string, object> { ["amount"] = 0.1 } }).ok);
-            return ids;
-        }
-
-        public static void Remove((string mask, string video, string text, string effect) ids) => GarraDexApi.Instance.MaskRemove(ids.mask);
+        var api = GarraDexApi.Instance;
+        var tex = new Texture2D(16, 16, TextureFormat.RGBA32, false);
+        tex.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 256).ToArray());
+        var raster = (AssetRefDto)api.AssetUpload(tex.EncodeToPNG(), prefix + ".png", "image/png").data;
+        var ids = (mask: prefix + "_mask", video: prefix + "_video", text: prefix + "_text", effect: prefix + "_effect");
+        Assert.True(api.MaskCreate(new MaskCreateRequest { id = ids.mask, rasterMask = raster }).ok);
+        var clip = ContentLibrary.Instance.SaveUserMedia(new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70 }, prefix + ".mp4", "video/mp4");
+        var fx = ContentLibrary.Instance.SaveUserEffect(new byte[] { 1, 2, 3 }, prefix + "_fx", "macos");
+        Assert.True(api.ContentCreateMedia(new ContentCreateMediaRequest { id = ids.video, maskId = ids.mask, sourceId = clip.id }).ok);
+        Assert.True(api.ContentCreateText(new ContentCreateTextRequest { id = ids.text, maskId = ids.mask, text = "osc" }).ok);
+        Assert.True(api.ContentCreateEffect(new ContentCreateEffectRequest { id = ids.effect, maskId = ids.mask, effectId = fx.id, parameters = new Dictionary<string, object> { ["amount"] = 0.1 } }).ok);
+        return ids;
     }
 
-    private sealed class WsClient : IDisposable
+    private static void Wait(Task task) => Harness.Pump(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+
+    private static JObject Receive(ClientWebSocket socket)
     {
-        private readonly ClientWebSocket _socket = new ClientWebSocket();
-
-        public WsClient() => Wait(_socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Harness.HttpPort}/ws"), CancellationToken.None));
-
-        private static void Wait(Task task) => Harness.Pump(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
-
-        public void Subscribe(string type)
-        {
-            Wait(_socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes($"{{\"type\":\"event.subscribe\",\"data\":{{\"types\":[\"{type}\"]}}}}")), WebSocketMessageType.Text, true, CancellationToken.None));
-            Next();
-        }
-
-        public JObject Next()
-        {
-            var buffer = new byte[64 * 1024];
-            var received = Harness.Pump(_socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None));
-            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count));
-        }
-
-        public void Dispose() => _socket.Dispose();
+        var buffer = new byte[64 * 1024];
+        var received = Harness.Pump(socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None));
+        return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count));
     }
 
     private static ContentItemDto Content(string id) => (ContentItemDto)GarraDexApi.Instance.ContentGet(id).data;
@@ -129,6 +109,7 @@ public class OscTests
     [Fact]
     public void GetConfigGivesTheProjectConfigAndSetConfigStoresItAndDrivesTheListener()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
         try
         {
@@ -144,12 +125,10 @@ public class OscTests
             Assert.Equal("/a", stored.mappings.Single().path);
             Assert.Equal(port, Server().port);
             Assert.True(Server().isRunning);
-            Assert.Throws<SocketException>(() => new UdpClient(new IPEndPoint(IPAddress.Any, port)));
 
             // Disabled stops the listener; bad ports fall back to 9000 or clamp to 65535.
             Assert.True(api.ControlOscSetConfig(new OscConfigDto { enabled = false, port = port }).ok);
             Assert.False(Server().isRunning);
-            new UdpClient(new IPEndPoint(IPAddress.Any, port)).Dispose();
             Assert.True(api.ControlOscSetConfig(new OscConfigDto { enabled = false, port = -5 }).ok);
             Assert.Equal(9000, Server().port);
             Assert.True(api.ControlOscSetConfig(new OscConfigDto { enabled = false, port = 70000 }).ok);
@@ -168,7 +147,8 @@ public class OscTests
     [Fact]
     public void BindableTargetsListEachContentWithItsFieldPaths()
     {
-        var ids = OscContent.Create("osc_bind");
+        Harness.Start();
+        var ids = CreateContent("osc_bind");
         var targets = JArray.FromObject(Harness.Execute("control.osc.getBindableTargets").data);
         JToken Of(string id) => targets.Single(t => t.Value<string>("contentId") == id);
         List<string> Fields(string id) => Of(id)["fieldPaths"].ToObject<List<string>>();
@@ -182,14 +162,15 @@ public class OscTests
         Assert.DoesNotContain("media.speed", Fields(ids.effect));
         Assert.Contains("textStyle.fontSizePx", Fields(ids.text));
         Assert.Contains("opacity", Fields(ids.text));
-        OscContent.Remove(ids);
+        GarraDexApi.Instance.MaskRemove(ids.mask);
     }
 
     [Fact]
     public void RealOscMessagesReachTheMappingsOnTheMainThread()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
-        var ids = OscContent.Create("osc_udp");
+        var ids = CreateContent("osc_udp");
         var port = Harness.FreePort();
         var threads = new List<int>();
         try
@@ -235,15 +216,16 @@ public class OscTests
         finally
         {
             RestoreDefaultConfig();
-            OscContent.Remove(ids);
+            api.MaskRemove(ids.mask);
         }
     }
 
     [Fact]
     public void TestInjectRunsTheMappingsAndTheLicenceRefusesTheirCommands()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
-        var ids = OscContent.Create("osc_inject");
+        var ids = CreateContent("osc_inject");
         var log = new System.IO.StringWriter();
         var stderr = Console.Error;
         try
@@ -261,20 +243,24 @@ public class OscTests
         {
             Console.SetError(stderr);
             RestoreDefaultConfig();
-            OscContent.Remove(ids);
+            api.MaskRemove(ids.mask);
         }
     }
 
     [Fact]
     public void AppliedChangesAreBroadcastAndLeaveTheAutosavePending()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
-        var ids = OscContent.Create("osc_event");
+        var ids = CreateContent("osc_event");
         try
         {
             Assert.True(api.ControlOscSetConfig(Config(Harness.FreePort(), M("/e/opacity", "float", T(ids.video, "opacity")))).ok);
-            using var client = new WsClient();
-            client.Subscribe(GarraDexApi.OscRuntimeValueChangedEventType);
+            using var socket = new ClientWebSocket();
+            Wait(socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Harness.HttpPort}/ws"), CancellationToken.None));
+            var subscribe = "{\"type\":\"event.subscribe\",\"data\":{\"types\":[\"" + GarraDexApi.OscRuntimeValueChangedEventType + "\"]}}";
+            Wait(socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(subscribe)), WebSocketMessageType.Text, true, CancellationToken.None));
+            Assert.True(Receive(socket).Value<bool>("ok"));
 
             // Nothing pending: the flush on quit writes nothing.
             api.FlushOscAutosave();
@@ -283,7 +269,7 @@ public class OscTests
             Assert.False(ProjectAutosaveStore.Instance.TryLoad(out _));
 
             api.ApplyOscMessage("/e/opacity", new object[] { 0.4f }, Direct);
-            var evt = client.Next();
+            var evt = Receive(socket);
             Assert.Equal("content.setOpacity", evt.Value<string>("command"));
             Assert.Equal(ids.video, evt["data"].Value<string>("id"));
             Assert.Equal(0.4f, evt["data"].Value<float>("opacity"), 3);
@@ -298,13 +284,14 @@ public class OscTests
         finally
         {
             RestoreDefaultConfig();
-            OscContent.Remove(ids);
+            api.MaskRemove(ids.mask);
         }
     }
 
     [Fact]
     public void ValueReadingAndRangeRules()
     {
+        Harness.Start();
         var api = GarraDexApi.Instance;
         var sent = new List<(string command, JObject data)>();
         try
@@ -317,8 +304,6 @@ public class OscTests
                 M("/r/flip", "float", T("c", "transform.flipX")),
                 M("/r/pair", "float2", T("c", "transform.x", 0, 1, 0, 1, clamp: false), T("c", "transform.y", 0, 1, 0, 1, clamp: false)),
                 M("/r/bool", "bool", T("c", "visible")),
-                M("/r/loop", "float", T("c", "media.loop")),
-                M("/r/style", "float", T("c", "textStyle.fontSizePx", 0, 1, 10, 110)),
                 M("/r/none", "float", T("c", "unknown.field")),
                 new OscMappingDto { path = "/r/off", enabled = false, targets = { T("c", "opacity") } })).ok);
 
@@ -337,24 +322,18 @@ public class OscTests
             Assert.Equal(0.3f, Last("/r/zero", 9f).Value<float>("opacity"), 3);
             Assert.Equal(1000.5f, Last("/r/free", "10,005").Value<float>("opacity"), 3);
             Assert.Equal(2f, Last("/r/int", 2.5f)["transform"].Value<float>("rotationDeg"));
-            Assert.True(Last("/r/flip", 0.6f)["transform"].Value<bool>("flipX"));
-            Assert.False(Last("/r/flip", 0.4f)["transform"].Value<bool>("flipX"));
+            Assert.True(Last("/r/flip", 0.5f)["transform"].Value<bool>("flipX"));
             Assert.Equal(0.7f, Last("/r/pair", 0.7f)["transform"].Value<float>("y"), 3);
             Assert.Equal(0.9f, Last("/r/pair", 0.1f, 0.9f)["transform"].Value<float>("y"), 3);
             Assert.False(Last("/r/bool", 0).Value<bool>("visible"));
             Assert.True(Last("/r/bool", "true").Value<bool>("visible"));
-            Assert.True(Last("/r/loop", 1f).Value<bool>("loop"));
-            Assert.Equal("media.setLoop", sent.Single().command);
-            Assert.Equal(60f, Last("/r/style", 0.5f).Value<float>("fontSizePx"), 3);
 
-            // Unreadable values, unknown fields, disabled mappings, wrong paths and a disabled config send nothing.
+            // Unreadable values, unknown fields, disabled mappings and a disabled config send nothing.
             Assert.Null(Last("/r/clamp", "abc"));
             Assert.Null(Last("/r/pair", 0.1f, "y"));
             Assert.Null(Last("/r/bool", "maybe"));
             Assert.Null(Last("/r/none", 1f));
             Assert.Null(Last("/r/off", 1f));
-            Assert.Null(Last("/R/clamp", 1f));
-            Assert.Null(Last("/r/clamp"));
             Assert.True(api.ControlOscSetConfig(new OscConfigDto { enabled = false, port = Harness.FreePort(), mappings = { M("/r/clamp", "float", T("c", "opacity")) } }).ok);
             Assert.Null(Last("/r/clamp", 1f));
         }

@@ -445,7 +445,6 @@ public sealed partial class GarraDexApi
         }
 
         Object.Destroy(probe);
-
         if (string.IsNullOrWhiteSpace(effectRef.category)) effectRef.category = ContentLibrary.Instance.GetEffectCategory(effectRef.id);
         return effectRef;
     }
@@ -456,7 +455,7 @@ public sealed partial class GarraDexApi
         value = raw is JToken token ? token.ToObject<object>() : raw;
         if (value is long l) value = (double)l;
         error = null;
-        bool ok = value is bool || value is double || value is float || value is int
+        bool ok = !string.IsNullOrWhiteSpace(key) && value is bool || value is double || value is float || value is int
                   || value is string s && (ColorUtility.TryParseHtmlString(s, out _) || float.TryParse(s, out _));
         if (!ok) error = CommandResult.Fail($"Unsupported value for param '{key}': use a number, a boolean or a colour string.");
         return ok;
@@ -468,18 +467,11 @@ public sealed partial class GarraDexApi
         error = null;
         foreach (var kv in raw ?? new Dictionary<string, object>())
         {
-            if (string.IsNullOrWhiteSpace(kv.Key)) return Fail(out error, "Missing param key.");
             if (!TryNormalizeParam(kv.Key, kv.Value, out var value, out error)) return false;
             parameters[kv.Key] = value;
         }
 
         return true;
-    }
-
-    private static bool Fail(out CommandResult error, string message)
-    {
-        error = CommandResult.Fail(message);
-        return false;
     }
 
     private static TransformDto ToTransformDto(ContentBase content, float opacity)

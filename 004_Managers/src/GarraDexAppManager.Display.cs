@@ -70,7 +70,7 @@ public sealed partial class GarraDexApi
         if (frame == null) return new PreviewFrame { error = $"No preview frame in display mode '{display.Mode}'." };
 
         var scaled = ScaleDown(frame, maxWidth);
-        var bytes = scaled.EncodeToJPG(Mathf.Clamp(quality, 1, 100));
+        var bytes = scaled.EncodeToJPG(quality);
         if (scaled != frame) UnityEngine.Object.Destroy(scaled);
         if (display.Mode == DisplayManager.ModeContent) UnityEngine.Object.Destroy(frame);
         return new PreviewFrame { bytes = bytes, mime = "image/jpeg" };
