@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using static TinyOnnx;
 
 /// <summary>
 /// Tiny ClickSEG stand-in models, hand-encoded as ONNX protobuf: the coarse model gives the logit
@@ -20,13 +21,13 @@ public static class ClickSegTestModels
         Directory.CreateDirectory(Folder);
         File.WriteAllBytes(CoarsePath, Model(
             ChannelLogits("image", coarseChannel, "instances").Concat(new[] { Node("Identity", new[] { "image" }, "feature") }),
-            new[] { Input("image", 1, 4, 256, 256), Input("points", 1, 48, 3) },
-            new[] { Input("instances", 1, 1, 256, 256), Input("feature", 1, 4, 256, 256) }));
+            new[] { ValueInfo("image", 1, 4, 256, 256), ValueInfo("points", 1, 48, 3) },
+            new[] { ValueInfo("instances", 1, 1, 256, 256), ValueInfo("feature", 1, 4, 256, 256) }));
         File.WriteAllBytes(RefinePath, Model(
             ChannelLogits("image", refineChannel, "instances_refined"),
-            new[] { Input("image", 1, 3, 256, 256), Input("points", 1, 48, 3), Input("feature", 1, 4, 256, 256),
-                Input("mask", 1, 1, 256, 256), Input("roi", 1, 5) },
-            new[] { Input("instances_refined", 1, 1, 256, 256) }));
+            new[] { ValueInfo("image", 1, 3, 256, 256), ValueInfo("points", 1, 48, 3), ValueInfo("feature", 1, 4, 256, 256),
+                ValueInfo("mask", 1, 1, 256, 256), ValueInfo("roi", 1, 5) },
+            new[] { ValueInfo("instances_refined", 1, 1, 256, 256) }));
     }
 
     public static void Remove()
@@ -43,47 +44,51 @@ public static class ClickSegTestModels
         yield return Node("Slice", new[] { input, output + "_s", output + "_e", output + "_a" }, output + "_c");
         yield return Node("Mul", new[] { output + "_c", output + "_k" }, output + "_m");
         yield return Node("Sub", new[] { output + "_m", output + "_b" }, output);
-        yield return Field(5, Int64Tensor(output + "_s", channel));
-        yield return Field(5, Int64Tensor(output + "_e", channel + 1));
-        yield return Field(5, Int64Tensor(output + "_a", 1));
-        yield return Field(5, FloatTensor(output + "_k", 20f));
-        yield return Field(5, FloatTensor(output + "_b", 10f));
+        yield return Msg(5, Int64Tensor(output + "_s", channel));
+        yield return Msg(5, Int64Tensor(output + "_e", channel + 1));
+        yield return Msg(5, Int64Tensor(output + "_a", 1));
+        yield return Msg(5, FloatTensor(output + "_k", 20f));
+        yield return Msg(5, FloatTensor(output + "_b", 10f));
     }
 
     // Graph parts come in as ready fields (nodes as field 1, initializers as field 5).
     private static byte[] Model(IEnumerable<byte[]> parts, byte[][] inputs, byte[][] outputs)
     {
         byte[] graph = Cat(parts.Concat(new[] { Str(2, "g") })
-            .Concat(inputs.Select(i => Field(11, i))).Concat(outputs.Select(o => Field(12, o))).ToArray());
-        return Cat(Varint(1, 8), Field(7, graph), Field(8, Varint(2, 18)));
+            .Concat(inputs.Select(i => Msg(11, i))).Concat(outputs.Select(o => Msg(12, o))).ToArray());
+        return Cat(Varint(1, 8), Msg(7, graph), Msg(8, Varint(2, 18)));
     }
 
     private static byte[] Node(string op, string[] inputs, string output)
     {
-        return Field(1, Cat(inputs.Select(i => Str(1, i)).Concat(new[] { Str(2, output), Str(4, op) }).ToArray()));
-    }
-
-    private static byte[] Input(string name, params long[] dims)
-    {
-        byte[] shape = Cat(dims.Select(d => Field(1, Varint(1, d))).ToArray());
-        return Cat(Str(1, name), Field(2, Field(1, Cat(Varint(1, 1), Field(2, shape)))));
+        return Msg(1, Cat(inputs.Select(i => Str(1, i)).Concat(new[] { Str(2, output), Str(4, op) }).ToArray()));
     }
 
     private static byte[] Int64Tensor(string name, long value)
     {
-        return Cat(Varint(1, 1), Varint(2, 7), Str(8, name), Field(9, BitConverter.GetBytes(value)));
+        return Cat(Varint(1, 1), Varint(2, 7), Str(8, name), Msg(9, BitConverter.GetBytes(value)));
     }
 
     private static byte[] FloatTensor(string name, float value)
     {
-        return Cat(Varint(2, 1), Str(8, name), Field(9, BitConverter.GetBytes(value)));
+        return Cat(Varint(2, 1), Str(8, name), Msg(9, BitConverter.GetBytes(value)));
+    }
+}
+
+/// <summary>Hand-encoding of the few ONNX protobuf messages the tiny test models need.</summary>
+internal static partial class TinyOnnx
+{
+    internal static byte[] ValueInfo(string name, params long[] dims)
+    {
+        byte[] shape = Cat(dims.Select(d => Msg(1, Varint(1, d))).ToArray());
+        return Cat(Str(1, name), Msg(2, Msg(1, Cat(Varint(1, 1), Msg(2, shape)))));
     }
 
-    private static byte[] Str(int field, string value) => Field(field, Encoding.UTF8.GetBytes(value));
+    internal static byte[] Str(int field, string value) => Msg(field, Encoding.UTF8.GetBytes(value));
 
-    private static byte[] Field(int field, byte[] payload) => Cat(Raw((ulong)(field << 3 | 2)), Raw((ulong)payload.Length), payload);
+    internal static byte[] Msg(int field, byte[] payload) => Cat(Raw((ulong)(field << 3 | 2)), Raw((ulong)payload.Length), payload);
 
-    private static byte[] Varint(int field, long value) => Cat(Raw((ulong)(field << 3)), Raw((ulong)value));
+    internal static byte[] Varint(int field, long value) => Cat(Raw((ulong)(field << 3)), Raw((ulong)value));
 
     private static byte[] Raw(ulong value)
     {
@@ -97,5 +102,5 @@ public static class ClickSegTestModels
         return bytes.ToArray();
     }
 
-    private static byte[] Cat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
+    internal static byte[] Cat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
 }

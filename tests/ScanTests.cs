@@ -240,7 +240,7 @@ public class ScanTests
 }
 
 /// <summary>Hand-encoded ONNX protobuf for a stand-in SAM encoder.</summary>
-internal static class TinyOnnx
+internal static partial class TinyOnnx
 {
     /// <summary>pixel_values 1x3x1024x1024 → AveragePool 64x64/64 → image_embeddings 1x3x16x16.</summary>
     public static byte[] AveragePoolEncoder()
@@ -252,32 +252,6 @@ internal static class TinyOnnx
         return Cat(Varint(1, 8), Msg(7, graph), Msg(8, Varint(2, 13)));
     }
 
-    private static byte[] ValueInfo(string name, params long[] dims)
-    {
-        byte[] shape = Cat(dims.Select(d => Msg(1, Varint(1, d))).ToArray());
-        return Cat(Str(1, name), Msg(2, Msg(1, Cat(Varint(1, 1), Msg(2, shape)))));
-    }
-
     private static byte[] Ints(string name, params long[] values)
         => Cat(Str(1, name), Varint(20, 7), Cat(values.Select(v => Varint(8, v)).ToArray()));
-
-    private static byte[] Str(int field, string value) => Msg(field, Encoding.UTF8.GetBytes(value));
-
-    private static byte[] Msg(int field, byte[] payload) => Cat(Raw((ulong)(field << 3 | 2)), Raw((ulong)payload.Length), payload);
-
-    private static byte[] Varint(int field, long value) => Cat(Raw((ulong)(field << 3)), Raw((ulong)value));
-
-    private static byte[] Raw(ulong value)
-    {
-        var bytes = new System.Collections.Generic.List<byte>();
-        do
-        {
-            byte b = (byte)(value & 0x7F);
-            value >>= 7;
-            bytes.Add(value != 0 ? (byte)(b | 0x80) : b);
-        } while (value != 0);
-        return bytes.ToArray();
-    }
-
-    private static byte[] Cat(params byte[][] parts) => parts.SelectMany(p => p).ToArray();
 }
