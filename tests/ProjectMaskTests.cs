@@ -139,7 +139,8 @@ public class ProjectMaskTests
     public void ProjectApplyGetRemoveClear_RebuildStateAndScene()
     {
         var api = Api;
-        string one = NewId("mask"), two = NewId("mask"), text = NewId("text");
+        string one = NewId("mask"), two = NewId("mask"), text = NewId("text"), fx = NewId("fx");
+        var effect = ContentLibrary.Instance.SaveUserEffect(new byte[] { 1 }, NewId("effect") + ".bundle", "macos");
         var project = new ProjectDto
         {
             id = NewId("project"),
@@ -148,7 +149,9 @@ public class ProjectMaskTests
             {
                 new MaskDto { id = one, name = "One", rasterMask = SquareRaster(0, 0, 20), featherPx = 0.25f,
                     contents = new List<ContentItemDto> { new TextItemDto { kind = "text", id = text, text = "Hello", fontSizePx = 32 } } },
-                new MaskDto { id = two, name = "Two", rasterMask = SquareRaster(30, 20, 20), visible = false }
+                new MaskDto { id = two, name = "Two", rasterMask = SquareRaster(30, 20, 20), visible = false,
+                    contents = new List<ContentItemDto> { new EffectItemDto { kind = "effect", id = fx, effectRef = new EffectRefDto { id = effect.id },
+                        parameters = new Dictionary<string, object> { ["_Amount"] = 3 } } } }
             }
         };
 
@@ -164,6 +167,8 @@ public class ProjectMaskTests
         Assert.True(Scene.TryGetMask(Background, out _));
         Assert.True(Scene.TryGetContent(text, out ContentBase content));
         Assert.Same(maskOne.transform, content.transform.parent);
+        Assert.True(Scene.TryGetContent(fx, out ContentBase fxContent));
+        Assert.Equal(3f, fxContent.GetComponent<MeshRenderer>().sharedMaterial.GetFloat("_Amount"));
         AssertSceneFollowsState(api);
 
         Assert.True(api.MaskRemove(one).ok);
@@ -173,6 +178,7 @@ public class ProjectMaskTests
         Assert.False(api.ContentGet(text).ok);
 
         Assert.True(api.ProjectClear().ok);
+        ContentLibrary.Instance.DeleteUserEffect(effect.id);
         Assert.Equal(new[] { Background }, MaskIds(api));
         Assert.False(Scene.TryGetMask(two, out _));
         Assert.True(Scene.TryGetMask(Background, out _));

@@ -455,8 +455,8 @@ public sealed partial class GarraDexApi
         value = raw is JToken token ? token.ToObject<object>() : raw;
         if (value is long l) value = (double)l;
         error = null;
-        bool ok = !string.IsNullOrWhiteSpace(key) && value is bool || value is double || value is float || value is int
-                  || value is string s && (ColorUtility.TryParseHtmlString(s, out _) || float.TryParse(s, out _));
+        bool ok = !string.IsNullOrWhiteSpace(key) && (value is bool || value is double || value is float || value is int
+                  || value is string s && (ColorUtility.TryParseHtmlString(s, out _) || float.TryParse(s, out _)));
         if (!ok) error = CommandResult.Fail($"Unsupported value for param '{key}': use a number, a boolean or a colour string.");
         return ok;
     }

@@ -188,6 +188,15 @@ public sealed partial class GarraDexApi
     {
         ProjectApplier.ApplyProject(_state.BuildProjectDto());
         SyncSceneMaskOrder();
+        // ProjectApplier places effects without their params, so they are set here.
+        foreach (EffectItemDto effect in _state.GetContents(null).OfType<EffectItemDto>())
+        {
+            if (ProjectApplier.GetOrCreateSceneManager().TryGetContent(effect.id, out ContentBase content) && content is ContentEffect contentEffect
+                && TryNormalizeParams(effect.parameters, out var parameters, out _))
+            {
+                contentEffect.SetParams(parameters);
+            }
+        }
     }
 
     // The scene adds each mask at priority 0, so its order is set from the state's after changes.
