@@ -92,6 +92,9 @@ public class OscTests
         Assert.True(api.ContentCreateMedia(new ContentCreateMediaRequest { id = ids.video, maskId = ids.mask, sourceId = clip.id }).ok);
         Assert.True(api.ContentCreateText(new ContentCreateTextRequest { id = ids.text, maskId = ids.mask, text = "osc" }).ok);
         Assert.True(api.ContentCreateEffect(new ContentCreateEffectRequest { id = ids.effect, maskId = ids.mask, effectId = fx.id, parameters = new Dictionary<string, object> { ["amount"] = 0.1 } }).ok);
+        // The library items go again so that other tests see only their own.
+        ContentLibrary.Instance.DeleteUserMedia(clip.id);
+        ContentLibrary.Instance.DeleteUserEffect(fx.id);
         return ids;
     }
 
