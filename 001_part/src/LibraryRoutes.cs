@@ -261,7 +261,7 @@ public class LibraryRoutes : WebApiController
         return "macos";
     }
 
-    private static string BuildThumbnailUrl(string kind, string id)
+    internal static string BuildThumbnailUrl(string kind, string id)
     {
         return "/api/v1/library/thumbnail?kind=" + Uri.EscapeDataString(kind) + "&id=" + Uri.EscapeDataString(id);
     }

@@ -23,7 +23,6 @@ public class ContentBase : MonoBehaviour
     Material _ownMaterial;
     Texture2D _rectFor;
     Rect _rectUv;
-    static Mesh sQuad;
 
     void Awake() => EnsureRenderer();
 
@@ -32,7 +31,7 @@ public class ContentBase : MonoBehaviour
         if (_meshRenderer) return;
         var mf = GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
         _meshRenderer = GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
-        if (!mf.sharedMesh) mf.sharedMesh = UnitQuad();
+        if (!mf.sharedMesh) mf.sharedMesh = Mask.UnitQuad();
         if (_meshRenderer.sharedMaterial == null)
             SetMaterial(new Material(Shader.Find("Garradex/ContentInMask")));
     }
@@ -190,20 +189,5 @@ public class ContentBase : MonoBehaviour
     protected virtual void OnDestroy()
     {
         if (_ownMaterial) Destroy(_ownMaterial);
-    }
-
-    static Mesh UnitQuad()
-    {
-        if (sQuad) return sQuad;
-        sQuad = new Mesh { name = "Garradex_ContentQuad" };
-        sQuad.SetVertices(new Vector3[]
-        {
-            new Vector3(-0.5f,-0.5f,0), new Vector3(0.5f,-0.5f,0),
-            new Vector3(-0.5f, 0.5f,0), new Vector3(0.5f, 0.5f,0)
-        });
-        sQuad.SetUVs(0, new Vector2[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) });
-        sQuad.SetTriangles(new[] { 0, 2, 1, 2, 3, 1 }, 0);
-        sQuad.RecalculateNormals();
-        return sQuad;
     }
 }

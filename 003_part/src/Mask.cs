@@ -244,7 +244,7 @@ public class Mask : MonoBehaviour
     }
 
     // --------- Quad utils ----------------
-    static Mesh UnitQuad()
+    internal static Mesh UnitQuad()
     {
         if (sQuad) return sQuad;
 

@@ -41,7 +41,7 @@ public sealed partial class GarraDexApi
             id = m.id,
             name = m.name,
             source = m.source,
-            thumbnailUrl = library.GetMediaThumbnailPath(m.id) != null ? LibraryThumbnailUrl("media", m.id) : null,
+            thumbnailUrl = library.GetMediaThumbnailPath(m.id) != null ? LibraryRoutes.BuildThumbnailUrl("media", m.id) : null,
             mediaType = m.mediaType,
             mime = m.mime,
             sizeBytes = m.sizeBytes
@@ -61,7 +61,7 @@ public sealed partial class GarraDexApi
             id = e.id,
             name = e.name,
             source = e.source,
-            thumbnailUrl = library.GetEffectThumbnailPath(e.id) != null ? LibraryThumbnailUrl("effect", e.id) : null,
+            thumbnailUrl = library.GetEffectThumbnailPath(e.id) != null ? LibraryRoutes.BuildThumbnailUrl("effect", e.id) : null,
             kind = e.kind,
             category = e.category
         }).ToList());
@@ -110,22 +110,11 @@ public sealed partial class GarraDexApi
         return CommandResult.Success(new { id, deleted = true });
     }
 
-    private static string LibraryThumbnailUrl(string kind, string id)
-    {
-        return "/api/v1/library/thumbnail?kind=" + Uri.EscapeDataString(kind) + "&id=" + Uri.EscapeDataString(id);
-    }
 
     private static AssetRefDto AssetRefOf(AssetInfo asset, byte[] bytes = null)
     {
-        return new AssetRefDto
-        {
-            id = asset.id,
-            name = asset.name,
-            mime = asset.mime,
-            sizeBytes = asset.sizeBytes,
-            hash = asset.hash,
-            localUrl = $"/api/v1/asset/{asset.id}/file",
-            bytesBase64 = bytes != null ? Convert.ToBase64String(bytes) : null
-        };
+        AssetRefDto dto = ScanStore.ToAssetRef(asset);
+        dto.bytesBase64 = bytes != null ? Convert.ToBase64String(bytes) : null;
+        return dto;
     }
 }

@@ -180,7 +180,7 @@ public sealed partial class GarraDexApi
         ScanStore.ScanInfo scanInfo = ScanStore.Instance.GetScanInfo();
         Texture2D scan = LoadAssetTexture(scanInfo.scan);
         if (scan == null) return;
-        Texture2D depth = LoadAssetTexture(scanInfo.depth) ?? FlatDepthTexture(scan.width, scan.height);
+        Texture2D depth = LoadAssetTexture(scanInfo.depth) ?? ProjectApplier.CreateFlatDepth(scan.width, scan.height);
         ProjectApplier.GetOrCreateSceneManager().UpdateScanData(scan, depth);
     }
 

@@ -33,7 +33,7 @@ public sealed partial class GarraDexApi
         ScanAutoMaskStore.Instance.InvalidateAll();
 
         // Depth that is missing or can't be decoded (e.g. raw data) is replaced by a flat black one.
-        Texture2D depthTexture = DecodeScanTexture(depthBytes) ?? FlatDepthTexture(scanTexture.width, scanTexture.height);
+        Texture2D depthTexture = DecodeScanTexture(depthBytes) ?? ProjectApplier.CreateFlatDepth(scanTexture.width, scanTexture.height);
         ProjectApplier.GetOrCreateSceneManager()?.UpdateScanData(scanTexture, depthTexture);
 
         ProjectDto project = _state.BuildProjectDto();
@@ -193,13 +193,6 @@ public sealed partial class GarraDexApi
         return texture.LoadImage(bytes) ? texture : null;
     }
 
-    private static Texture2D FlatDepthTexture(int width, int height)
-    {
-        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
-        texture.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), width * height).ToArray());
-        texture.Apply();
-        return texture;
-    }
 
     private static bool IsPng(byte[] bytes)
     {

@@ -400,7 +400,7 @@ public static class ProjectApplier
         return manager;
     }
 
-    private static Texture2D CreateFlatDepth(int width, int height)
+    internal static Texture2D CreateFlatDepth(int width, int height)
     {
         Texture2D depth = new Texture2D(width, height, TextureFormat.RGBA32, false);
         Color32[] pixels = new Color32[width * height];

@@ -86,7 +86,7 @@ public sealed class ScanStore
         return JsonConvert.DeserializeObject<ScanInfo>(json) ?? new ScanInfo();
     }
 
-    private static AssetRefDto ToAssetRef(AssetInfo asset)
+    internal static AssetRefDto ToAssetRef(AssetInfo asset)
     {
         if (asset == null)
         {
