@@ -193,7 +193,6 @@ public sealed partial class GarraDexApi
         return texture.LoadImage(bytes) ? texture : null;
     }
 
-
     private static bool IsPng(byte[] bytes)
     {
         return bytes.Length > 4 && bytes[0] == 0x89 && bytes[1] == 'P' && bytes[2] == 'N' && bytes[3] == 'G';
