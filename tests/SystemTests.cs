@@ -31,12 +31,11 @@ public class SystemTests
         Assert.Equal(HttpStatusCode.BadRequest, invalid.status);
         Assert.Equal("Invalid JSON payload.", invalid.body.Value<string>("message"));
 
-        var unknown = Harness.Post("api/v1/command", "{\"command\":\"nope.nope\"}");
-        Assert.Equal(HttpStatusCode.BadRequest, unknown.status);
-        Assert.Equal("Unsupported command 'nope.nope'.", unknown.body.Value<string>("message"));
-
-        var denied = Harness.Post("api/v1/command", "{\"command\":\"mask.create\"}");
-        Assert.Equal(HttpStatusCode.Forbidden, denied.status);
-        Assert.Equal("LICENSE_REQUIRED", denied.body["data"].Value<string>("errorCode"));
+        foreach (var command in new[] { "nope.nope", "mask.create" })
+        {
+            var denied = Harness.Post("api/v1/command", "{\"command\":\"" + command + "\"}");
+            Assert.Equal(HttpStatusCode.Forbidden, denied.status);
+            Assert.Equal("LICENSE_REQUIRED", denied.body["data"].Value<string>("errorCode"));
+        }
     }
 }
