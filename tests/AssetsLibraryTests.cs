@@ -214,6 +214,12 @@ public class AssetsLibraryTests
         var fonts = TestData.Data(Harness.Execute("library.fonts.list"));
         Assert.Equal("ttf", fonts.Single(f => f.Value<string>("id") == font.id).Value<string>("kind"));
 
+        // A refused upload leaves the listing as it was.
+        Assert.Throws<ArgumentException>(() => library.SaveUserEffect(Array.Empty<byte>(), "refused" + effectName + ".bundle", "macos"));
+        Assert.Throws<ArgumentException>(() => library.SaveUserFont(new byte[] { 1 }, "refused" + effectName + ".ttf", " "));
+        Assert.DoesNotContain(TestData.Data(Harness.Execute("library.effects.list")), e => e.Value<string>("id").Contains("refused"));
+        Assert.DoesNotContain(TestData.Data(Harness.Execute("library.fonts.list")), f => f.Value<string>("id").Contains("refused"));
+
         Assert.Equal(HttpStatusCode.BadRequest, Harness.Get("api/v1/library/thumbnail?kind=media").status);
         Assert.Equal(HttpStatusCode.BadRequest, Harness.Get("api/v1/library/thumbnail?kind=font&id=" + font.id).status);
         Assert.Equal(HttpStatusCode.NotFound, Harness.Get("api/v1/library/thumbnail?kind=media&id=nope").status);

@@ -120,6 +120,7 @@ public sealed class ContentLibrary
         string id = "user-effect-" + Slug(Path.GetFileNameWithoutExtension(fileName));
         lock (_lock)
         {
+            string file = WritePlatformFile("effects", id, platform, fileName, bytes);
             LibraryEffectItem item = _user.effects.FirstOrDefault(e => e.id == id);
             if (item == null)
             {
@@ -127,7 +128,7 @@ public sealed class ContentLibrary
                 _user.effects.Add(item);
             }
 
-            item.files[Slug(platform)] = WritePlatformFile("effects", id, platform, fileName, bytes);
+            item.files[Slug(platform)] = file;
             SaveIndex();
             return item;
         }
@@ -139,6 +140,7 @@ public sealed class ContentLibrary
         string id = "user-font-" + Slug(Path.GetFileNameWithoutExtension(fileName));
         lock (_lock)
         {
+            string file = WritePlatformFile("fonts", id, platform, fileName, bytes);
             LibraryFontItem item = _user.fonts.FirstOrDefault(f => f.id == id);
             if (item == null)
             {
@@ -147,7 +149,7 @@ public sealed class ContentLibrary
                 _user.fonts.Add(item);
             }
 
-            item.files[Slug(platform)] = WritePlatformFile("fonts", id, platform, fileName, bytes);
+            item.files[Slug(platform)] = file;
             _fontAssets.Clear();
             SaveIndex();
             return item;
