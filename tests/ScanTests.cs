@@ -83,6 +83,7 @@ public class ScanTests
         Assert.NotNull(sceneData.auxImages.NORMALS);
         var project = TestData.Data(Harness.Execute("project.get"));
         Assert.Equal(info.scan.id, project["scanImage"].Value<string>("id"));
+        Assert.Contains(info.scan.id, File.ReadAllText(Path.Combine(Harness.DataDir, "ProjectAutosave", "project.json")));
 
         var status = TestData.Data(Harness.Execute("embedding.status"));
         Assert.Equal(("ready", Hash(scan)), (status.Value<string>("state"), status.Value<string>("scanHash")));

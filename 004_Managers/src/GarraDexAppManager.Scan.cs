@@ -41,6 +41,8 @@ public sealed partial class GarraDexApi
         project.scanImage.width = scanTexture.width;
         project.scanImage.height = scanTexture.height;
         _state.Load(project);
+        // The upload route calls this directly, outside the dispatcher's autosave.
+        SaveProjectAutosave();
 
         EmbeddingPolicyConfig policy = EmbeddingPolicyConfig.Instance;
         if (embeddingBytes != null && embeddingBytes.Length > 0)
