@@ -128,6 +128,8 @@ public class OscTests
             Assert.Equal("/a", stored.mappings.Single().path);
             Assert.Equal(port, Server().port);
             Assert.True(Server().isRunning);
+            Assert.True(api.ProjectClear().ok);
+            Assert.Equal(9000, Server().port);
 
             // Disabled stops the listener; bad ports fall back to 9000 or clamp to 65535.
             Assert.True(api.ControlOscSetConfig(new OscConfigDto { enabled = false, port = port }).ok);

@@ -29,6 +29,7 @@ public sealed partial class GarraDexApi
     {
         _state.Clear();
         ApplyStateToScene();
+        ConfigureOscFromState();
         return CommandResult.Success(_state.BuildProjectDto());
     }
 
