@@ -107,6 +107,11 @@ namespace uOSC
                     return; // the socket was closed by StopServer
                 }
 
+                // Once stopped (or restarted on another socket) the loop ends: on Linux a closed
+                // socket hands back empty reads before Receive throws.
+                if (!isRunning || _udp != udp) return;
+                if (data.Length == 0) continue; // an empty datagram is not a packet
+
                 messages.Clear();
                 try
                 {
