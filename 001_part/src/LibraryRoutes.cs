@@ -256,7 +256,7 @@ public class LibraryRoutes : WebApiController
 
     #region Helpers
 
-    private static string DetectPlatform()
+    internal static string DetectPlatform()
     {
         return "macos";
     }

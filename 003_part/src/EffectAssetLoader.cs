@@ -10,13 +10,11 @@ namespace GarraDex.Assets.Public
     /// </summary>
     public static class EffectAssetLoader
     {
-        public const string DefaultPlatform = "macos";
-
         public static Material LoadEffectMaterial(string effectId)
         {
             if (string.IsNullOrWhiteSpace(effectId)) return null;
             ContentLibrary.Initialize(Application.persistentDataPath);
-            string path = ContentLibrary.Instance.GetEffectPath(effectId, DefaultPlatform);
+            string path = ContentLibrary.Instance.GetEffectPath(effectId, LibraryRoutes.DetectPlatform());
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
                 path = ContentLibrary.Instance.GetEffectPath(effectId, null);
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;

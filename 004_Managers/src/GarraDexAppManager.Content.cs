@@ -249,7 +249,7 @@ public sealed partial class GarraDexApi
         TextAlignmentOptions alignment = content.state.alignment;
         if (request.alignText != null)
         {
-            alignment = request.alignText.ToLowerInvariant() switch { "left" => TextAlignmentOptions.Left, "right" => TextAlignmentOptions.Right, _ => TextAlignmentOptions.Center };
+            alignment = ProjectApplier.ResolveAlignment(request.alignText);
             text.alignText = request.alignText;
         }
 

@@ -489,7 +489,7 @@ public static class ProjectApplier
         return fallback;
     }
 
-    private static TextAlignmentOptions ResolveAlignment(string alignText)
+    internal static TextAlignmentOptions ResolveAlignment(string alignText)
     {
         if (string.IsNullOrWhiteSpace(alignText))
         {
