@@ -121,7 +121,7 @@ public class WebSocketTests
         Assert.Equal("scanUpdated", all.Next().Value<string>("type"));
         one.AssertNothingPending();
 
-        one.Ask("{\"type\":\"event.unsubscribe\",\"types\":[\"state.changed\"]}");
+        Assert.False(one.Ask("{\"type\":\"event.unsubscribe\",\"types\":[\"state.changed\"]}")["result"].Value<bool>("subscribed"));
         Wait(GarraDexWebSocketModule.BroadcastAsync("state.changed", new { type = "state.changed", revision = 43 }));
         Assert.Equal(43, all.Next().Value<int>("revision"));
         one.AssertNothingPending();

@@ -40,7 +40,7 @@ public static class WebSocketCommandRouter
 		{
 			var types = data?["types"]?.ToObject<string[]>() ?? Array.Empty<string>();
 			GarraDexWebSocketModule.Unsubscribe(context, types);
-			return CommandResult.Success(new { subscribed = true });
+			return CommandResult.Success(new { subscribed = false });
 		}
 
 		// Subscribe and unsubscribe return above, so they never reach dispatch or any broadcast.
