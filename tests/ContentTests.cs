@@ -170,6 +170,8 @@ public class ContentTests : IDisposable
         Assert.True(api.EffectSetParam(new EffectSetParamRequest { id = id, key = "_Speed", value = new JValue(0.5) }).ok);
         Assert.True(api.EffectSetParams(new EffectSetParamsRequest { id = id, parameters = new Dictionary<string, object> { ["_Amount"] = "0.25" } }).ok);
         Assert.Equal((0.5f, 0.25f), (mat.GetFloat("_Speed"), mat.GetFloat("_Amount")));
+        effect.SetParam("_Steps", new JValue(3));
+        Assert.Equal(3f, mat.GetFloat("_Steps"));
         var stored = (Dictionary<string, object>)api.EffectGetParams(id).data;
         Assert.Equal(new[] { "_Amount", "_On", "_Speed", "_Tint" }, stored.Keys.OrderBy(k => k));
         Assert.Equal(0.5, stored["_Speed"]);
@@ -181,6 +183,9 @@ public class ContentTests : IDisposable
         Assert.Equal(next, effect.effectId);
         Assert.StartsWith("wave-", effect.GetComponent<MeshRenderer>().sharedMaterial.name);
         Assert.Equal(next, ((EffectItemDto)api.ContentGet(id).data).effectRef.id);
+        effect.SetEffectCategory("scan");
+        effect.SetEffect(SaveEffect(NewId("ripple")), Scene.SceneData);
+        Assert.Equal("custom", effect.effectCategory);
     }
 
     [Fact]

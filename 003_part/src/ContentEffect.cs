@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 using GarraDex.Assets.Public;
 using Newtonsoft.Json.Linq;
 
@@ -36,6 +37,8 @@ public class ContentEffect : ContentBase
         // category untouched.
         if (String.IsNullOrWhiteSpace(effectDirectoryName) || sceneData == null) return;
         
+        // Another effect brings its own category, so the old one is dropped and the library asked.
+        if (effectId != effectDirectoryName) SetEffectCategory(null);
         effectId = effectDirectoryName;
         
         // Step 1: Load the effect material
@@ -102,6 +105,11 @@ public class ContentEffect : ContentBase
         {
             mat.SetFloat(key, (float)i);
         }
+        else if (value is long l)
+        {
+            // JSON integers unwrap to long.
+            mat.SetFloat(key, (float)l);
+        }
         else if (value is float f)
         {
             mat.SetFloat(key, f);
@@ -136,10 +144,10 @@ public class ContentEffect : ContentBase
                 // as a float when colour parsing fails.
                 mat.SetColor(key, parsed);
             }
-            else if (float.TryParse(str, out float fval))
+            else if (float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out float fval))
             {
-                // float.TryParse uses the current culture, so "0.5" may fail under a comma-decimal
-                // locale; values matching no branch are silently ignored.
+                // Numbers are read with a dot decimal whatever the device's locale; values matching
+                // no branch are silently ignored.
                 mat.SetFloat(key, fval);
             }
         }
@@ -155,8 +163,8 @@ public class ContentEffect : ContentBase
     }
 
     /// <summary>
-    /// A category already set is kept and only re-applied; the library is asked only while none is
-    /// set.
+    /// A category already set for this effect is kept and only re-applied; the library is asked
+    /// only while none is set.
     /// </summary>
     void ResolveAndApplyCategory()
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GarraDex.Api.Models;
@@ -278,8 +279,8 @@ public sealed partial class GarraDexApi
         var effectRef = ResolveEffectRef(request.effectRef, request.effectId, out error);
         if (effectRef == null) return error;
         var scene = ProjectApplier.GetOrCreateSceneManager();
-        content.SetEffectCategory(effectRef.category);
         content.SetEffect(effectRef.id, scene.SceneData);
+        content.SetEffectCategory(effectRef.category);
         // The new material starts from its own defaults: the old effect's params are dropped.
         var effect = (EffectItemDto)dto;
         effect.effectRef = effectRef;
@@ -351,7 +352,7 @@ public sealed partial class GarraDexApi
         if (!TryNormalizeParam(request.key, request.value, out var value, out var error)) return error;
         if (value is bool b) Shader.SetGlobalFloat(request.key, b ? 1f : 0f);
         else if (value is string s && ColorUtility.TryParseHtmlString(s, out Color color)) Shader.SetGlobalColor(request.key, color);
-        else Shader.SetGlobalFloat(request.key, value is string f ? float.Parse(f) : Convert.ToSingle(value));
+        else Shader.SetGlobalFloat(request.key, value is string f ? float.Parse(f, CultureInfo.InvariantCulture) : Convert.ToSingle(value));
         _state.SetGlobalParam(request.key, value);
         return CommandResult.Success(new { key = request.key, value });
     }
@@ -456,7 +457,7 @@ public sealed partial class GarraDexApi
         if (value is long l) value = (double)l;
         error = null;
         bool ok = !string.IsNullOrWhiteSpace(key) && (value is bool || value is double || value is float || value is int
-                  || value is string s && (ColorUtility.TryParseHtmlString(s, out _) || float.TryParse(s, out _)));
+                  || value is string s && (ColorUtility.TryParseHtmlString(s, out _) || float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _)));
         if (!ok) error = CommandResult.Fail($"Unsupported value for param '{key}': use a number, a boolean or a colour string.");
         return ok;
     }
