@@ -155,6 +155,8 @@ public class ContentText : ContentBase
     {
         EnsureRTSize();
         ApplyAllToTMP();
+        // The mesh is rebuilt now, or the camera below would capture the text as it was.
+        if (tmp) tmp.ForceMeshUpdate();
 
         // All other instances share the offscreen layer, so their canvases are disabled during
         // this render or they would draw into this texture.
@@ -170,6 +172,8 @@ public class ContentText : ContentBase
             }
         }
 
+        // Another instance rendering earlier this frame may have hidden this canvas.
+        if (canvas) canvas.enabled = true;
         // The camera is disabled and rendered only on demand.
         if (rtCam) rtCam.Render();
 
@@ -270,8 +274,8 @@ public class ContentText : ContentBase
         rtCam.cullingMask = 1 << _offscreenLayer;
 
         // Avoid render-stack asserts: the offscreen camera is not overlay
-        var offCam = rtCam.gameObject.GetComponent<UniversalAdditionalCameraData>()
-                   ?? rtCam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        var offCam = rtCam.gameObject.GetComponent<UniversalAdditionalCameraData>();
+        if (!offCam) offCam = rtCam.gameObject.AddComponent<UniversalAdditionalCameraData>();
         offCam.renderPostProcessing = false; // fine for pure UI/text
 
         // Canvas + TMP

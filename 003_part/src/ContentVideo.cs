@@ -20,6 +20,8 @@ public class ContentVideo : ContentBase
     private Texture currentTex;
 
     float bindPollDeadline;
+    // Set when init took the mask box; only that size is refitted to the video's aspect.
+    bool sizedFromMask;
 
     public bool IsLooping => vp != null && vp.isLooping;
     public float Speed => vp != null ? vp.playbackSpeed : playbackSpeed;
@@ -203,6 +205,7 @@ public class ContentVideo : ContentBase
         if (!TryGetMaskPixelRect(out maskXY, out maskWH))
             return; // nothing to do; keep previous behavior (whatever scale the renderer has)
 
+        sizedFromMask = true;
         var data = new ContentTransformData
         {
             x = maskXY.x,   // left edge in mask pixels
@@ -220,11 +223,11 @@ public class ContentVideo : ContentBase
 
     /// <summary>
     /// Fits the video inside the mask box keeping its aspect and centres it, e.g. a 16:9 video in a
-    /// 400x400 mask becomes 400x225 at y offset 87.5.
+    /// 400x400 mask becomes 400x225 at y offset 87.5. A size set before init is left as it is.
     /// </summary>
     void UpdateTransformForVideoAspect()
     {
-        if (transformData == null ||
+        if (!sizedFromMask || transformData == null ||
             (transformData.widthPx <= 0f && transformData.heightPx <= 0f))
             return;
 
