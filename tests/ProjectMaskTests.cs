@@ -92,8 +92,12 @@ public class ProjectMaskTests
         var api = Api;
         string id = CreateMask(api, 0, 0, 16);
         var raster = SquareRaster(40, 24, 20);
+        Scene.TryGetMask(id, out Mask mask);
+        var previousField = mask.maskTexture;
 
         Assert.True(api.MaskUpdate(new MaskUpdateRequest { id = id, rasterMask = raster }).ok);
+        Harness.Frames(1);
+        Assert.True(previousField == null);
         Assert.Equal(raster.id, ((MaskDto)api.MaskGet(id).data).rasterMask.id);
         Assert.True(SceneMaskValue(id, 50, 34) > 127);
         Assert.True(SceneMaskValue(id, 4, 4) < 127);
@@ -105,7 +109,6 @@ public class ProjectMaskTests
         Assert.False(dto.visible);
         Assert.Equal(0.3f, dto.featherPx);
         Assert.Equal(-0.2f, dto.expandPx);
-        Scene.TryGetMask(id, out Mask mask);
         Assert.False(mask.GetComponent<MeshRenderer>().enabled);
         Assert.Equal(0.3f, mask.feather, 4);
         Assert.Equal(-0.2f, mask.expand, 4);
@@ -145,6 +148,7 @@ public class ProjectMaskTests
         {
             id = NewId("project"),
             name = "Applied",
+            settings = new ProjectSettingsDto { canvasPxWidth = 800, canvasPxHeight = 600 },
             masks = new List<MaskDto>
             {
                 new MaskDto { id = one, name = "One", rasterMask = SquareRaster(0, 0, 20), featherPx = 0.25f,
@@ -159,6 +163,7 @@ public class ProjectMaskTests
         var got = (ProjectDto)api.ProjectGet().data;
         Assert.Equal("Applied", got.name);
         Assert.Equal(new[] { one, two, Background }, got.masks.Select(m => m.id));
+        Assert.Equal((800, 600), (got.masks[2].resolution.width, got.masks[2].resolution.height));
         Assert.Equal(text, got.masks[0].contents.Single().id);
         Assert.True(Scene.TryGetMask(one, out Mask maskOne));
         Assert.Equal(0.25f, maskOne.feather, 4);
@@ -177,6 +182,7 @@ public class ProjectMaskTests
         Assert.False(Scene.TryGetContent(text, out _));
         Assert.False(api.ContentGet(text).ok);
 
+        Scene.SetMaskOrder(new[] { Background });
         Assert.True(api.ProjectClear().ok);
         ContentLibrary.Instance.DeleteUserEffect(effect.id);
         Assert.Equal(new[] { Background }, MaskIds(api));

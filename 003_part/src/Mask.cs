@@ -129,7 +129,8 @@ public class Mask : MonoBehaviour
     public void SetImage(Texture2D newMask)
     {
         // The stored texture is the processed distance field, not the source image, and is null
-        // when the source is null.
+        // when the source is null. The field made for the previous image is released.
+        if (maskTexture) Destroy(maskTexture);
         maskTexture = ProcessMaskToSDF(newMask, id, true);
         if (mat != null) mat.SetTexture("_MaskTex", maskTexture);
         if (camRef != null)

@@ -57,9 +57,10 @@ public class ContentSceneManager : MonoBehaviour
         mask.Init(id, maskImage, idx, maskShader, targetCamera);
 
         _masks[id] = mask;
-        // Insert at 0 shifts every other mask one deeper, but their sibling indices and queues
-        // stay stale until RefreshAllOrdering runs.
+        // Insert at 0 shifts every other mask one deeper; the refresh moves their sibling indices
+        // and queues with it.
         _maskOrder.Insert(0, id);  // priority 0
+        RefreshAllOrdering();
         return mask;
     }
 
@@ -89,8 +90,8 @@ public class ContentSceneManager : MonoBehaviour
 
     public void ClearAll()
     {
-        // A copy is iterated because RemoveMask edits _maskOrder.
-        foreach (var id in _maskOrder.ToArray())
+        // A copy is iterated because RemoveMask edits _masks; masks left out of the order go too.
+        foreach (var id in _masks.Keys.ToArray())
             RemoveMask(id);
     }
 
@@ -216,6 +217,8 @@ public class ContentSceneManager : MonoBehaviour
         st.color = color;
         st.alignment = alignment;
         st.autoSize = autoSize;
+        st.autoMin = autoSizeMin;
+        st.autoMax = autoSizeMax;
         content.Init(contentId, mask, st);
 
         _content[contentId] = content;

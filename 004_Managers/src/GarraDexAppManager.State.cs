@@ -50,6 +50,9 @@ internal sealed class GarraDexState
         // A missing controls block falls back to an OSC config on port 9000 with no mappings, so
         // controls are never null after loading.
         _controls = Clone(project.controls) ?? CreateDefaultControls();
+        // The reset's background mask took the default canvas size; unless the project holds
+        // one, it is made again below at the project's size.
+        _masks.Remove(BackgroundMaskId);
 
         if (project.masks != null)
         {
@@ -185,6 +188,9 @@ internal sealed class GarraDexState
     {
         if (content == null || string.IsNullOrWhiteSpace(content.id)) return;
         _contents[content.id] = Clone(content);
+        // A copy in the mask the id was linked to before is dropped.
+        if (_contentMask.TryGetValue(content.id, out var oldMaskId) && oldMaskId != null && oldMaskId != maskId && _masks.TryGetValue(oldMaskId, out var oldMask))
+            oldMask.contents?.RemoveAll(c => c.id == content.id);
         // The mask link is recorded even when maskId names no stored mask, so the content exists
         // without appearing in any mask list.
         _contentMask[content.id] = maskId;

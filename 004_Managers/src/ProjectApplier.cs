@@ -61,6 +61,8 @@ public static class ProjectApplier
             }
 
             Mask mask = sceneManager.AddMask(maskDto.id, maskTexture);
+            // The mask keeps its own distance field, so a raster loaded for it is released.
+            if (maskTexture != backgroundMask) UnityEngine.Object.Destroy(maskTexture);
             ApplyMaskSettings(mask, maskDto);
 
             // A null contents list on a mask throws, leaving the scene partly rebuilt.
@@ -70,7 +72,10 @@ public static class ProjectApplier
             }
         }
 
-        // Ordering is refreshed once after every mask and content exists, rather than after each
+        // The shared fallback is released too, once every mask has made its distance field.
+        UnityEngine.Object.Destroy(backgroundMask);
+
+        // Ordering is refreshed once after every content exists, rather than after each content
         // add.
         sceneManager.RefreshAllOrdering();
     }
@@ -368,6 +373,7 @@ public static class ProjectApplier
         if (!texture.LoadImage(bytes))
         {
             Debug.LogWarning($"[ProjectApplier] Failed to load texture from {path}.");
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
 
