@@ -39,7 +39,7 @@ public class DemoSpawner : MonoBehaviour
         var imageC1 = mediaItems.Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "image", System.StringComparison.OrdinalIgnoreCase))
                       ?? imageA;
         var videoB = mediaItems.FirstOrDefault(m => string.Equals(m.mediaType, "video", System.StringComparison.OrdinalIgnoreCase));
-        var videoExtra = mediaItems.Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "video", System.StringComparison.OrdinalIgnoreCase))
+        var videoExtra = mediaItems.SkipWhile(m => m != videoB).Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "video", System.StringComparison.OrdinalIgnoreCase))
                          ?? videoB;
         var effectLeft = effectItems.FirstOrDefault();
         // With one effect both masks show the same effect.

@@ -80,7 +80,11 @@ public sealed class EmbeddingComputeCoordinator
             // was started for.
             string currentScanHash = ScanStore.Instance.GetScanInfo()?.scan?.hash;
             if (!string.Equals(currentScanHash, scanAsset.hash, StringComparison.Ordinal))
+            {
+                // Nothing else will finish this scan's run, so it is not left computing.
+                _store.MarkState(scanAsset.hash, modelId, modelVersion, "failed", "Scan changed before the embedding was computed.");
                 return;
+            }
 
             var result = _store.Upload(
                 currentScanHash,
@@ -109,6 +113,9 @@ public sealed class EmbeddingComputeCoordinator
                 LogLevel.Error,
                 $"[EmbeddingCompute] Failed for model={modelId}:{modelVersion} scan={scanAsset?.hash}. {detail}"
             );
+            // A stale run leaves the state to the newer one.
+            if (operationVersion != Volatile.Read(ref _operationVersion))
+                return;
             _store.MarkState(
                 scanAsset.hash,
                 modelId,

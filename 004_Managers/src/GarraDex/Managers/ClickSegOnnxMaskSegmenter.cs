@@ -353,6 +353,8 @@ namespace GarraDex.Managers
             var mat = Imgcodecs.imdecode(scanBuffer, Imgcodecs.IMREAD_COLOR);
             if (mat == null || mat.empty())
             {
+                scanBuffer.Dispose();
+                mat?.Dispose();
                 throw new InvalidOperationException("Failed to decode scan image.");
             }
 
