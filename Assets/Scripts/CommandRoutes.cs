@@ -93,7 +93,7 @@ public class CommandRoutes : WebApiController
             });
             await JsonResponseHelper.SendAsync(
                 HttpContext,
-                ApiResponseFactory.Error(result.error ?? "Command failed.", errorData, null, null));
+                ApiResponseFactory.Error(result.error ?? "Command failed.", errorData));
             return;
         }
 

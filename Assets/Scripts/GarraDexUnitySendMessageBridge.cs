@@ -16,8 +16,7 @@ public class GarraDexUnitySendMessageBridge : MonoBehaviour
     /// </summary>
     public void Command(string json)
     {
-        var response = ExecuteCommand(json);
-        LastResponseJson = response;
+        LastResponseJson = ExecuteCommand(json);
     }
 
     /// <summary>
@@ -105,13 +104,12 @@ public class GarraDexUnitySendMessageBridge : MonoBehaviour
             data,
             new CommandContext { transport = "unitysendmessage", transportContext = this });
 
-        var responseType = "response";
         // Without a request id a fresh GUID is used, which a caller can't match to its request.
         var requestId = parsed.Value<string>("id") ?? System.Guid.NewGuid().ToString();
 
         return JsonConvert.SerializeObject(new
         {
-            type = responseType,
+            type = "response",
             id = requestId,
             ok = result.ok,
             error = result.ok ? null : result.error,

@@ -22,7 +22,7 @@ public partial class ScanRoutes : WebApiController
 		{
 			return;
 		}
-		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.DEBUG, "HTTP scan.upload");
+		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.Debug, "HTTP scan.upload");
 
 		if (!HttpContext.Request.HasEntityBody)
 		{
@@ -75,7 +75,7 @@ public partial class ScanRoutes : WebApiController
 		{
 			// An exception thrown during the upload yields 500, while a failure result returned by
 			// the upload yields 400 below.
-			result = await UnityThreadRunner.RunAsync(() => global::GarraDexApi.Instance.ScanUpload(scanBytes, depthBytes, embeddingBytes));
+			result = await UnityThreadRunner.RunAsync(() => GarraDexApi.Instance.ScanUpload(scanBytes, depthBytes, embeddingBytes));
 		}
 		catch (Exception ex)
 		{
@@ -118,7 +118,7 @@ public partial class ScanRoutes : WebApiController
 		});
 
 		// A null status is broadcast with state "missing".
-		var embeddingStatus = await UnityThreadRunner.RunAsync(() => global::GarraDexApi.Instance.DefaultEmbeddingStatus());
+		var embeddingStatus = await UnityThreadRunner.RunAsync(() => GarraDexApi.Instance.DefaultEmbeddingStatus());
 		_ = GarraDexWebSocketModule.BroadcastAsync("embedding.updated", new
 		{
 			type = "embedding.updated",
@@ -142,7 +142,7 @@ public partial class ScanRoutes : WebApiController
 	[Route(EmbedIO.HttpVerbs.Get, "/v1/scan/color")]
 	public async Task GetScanColor()
 	{
-		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.DEBUG, "HTTP scan.getColor");
+		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.Debug, "HTTP scan.getColor");
 		var scanInfo = ScanStore.Instance.GetScanInfo();
 		if (scanInfo.scan == null || string.IsNullOrWhiteSpace(scanInfo.scan.id))
 		{
@@ -158,7 +158,7 @@ public partial class ScanRoutes : WebApiController
 	[Route(EmbedIO.HttpVerbs.Get, "/v1/scan/depth")]
 	public async Task GetScanDepth()
 	{
-		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.DEBUG, "HTTP scan.getDepth");
+		GarraDex.Logging.LogManager.Log(GarraDex.Logging.LogLevel.Debug, "HTTP scan.getDepth");
 		var scanInfo = ScanStore.Instance.GetScanInfo();
 		if (scanInfo.depth == null || string.IsNullOrWhiteSpace(scanInfo.depth.id))
 		{

@@ -25,10 +25,9 @@ public static class WebSocketCommandRouter
 			return CommandResult.Fail("Missing command type.");
 		}
 
-		var dataToken = root["data"];
 		// When "data" is absent or not an object, the root object itself is read as the data, so
 		// fields may sit at the top level.
-		var data = dataToken as JObject ?? root;
+		var data = root["data"] as JObject ?? root;
 		if (command == "event.subscribe")
 		{
 			// Missing "types" passes an empty array to Subscribe.

@@ -8,9 +8,7 @@ namespace GarraDex.Logging
         Debug,
         Info,
         Warn,
-        Error,
-        DEBUG = Debug,
-        Warning = Warn
+        Error
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ namespace GarraDex.Managers
                     {
                         // A refine failure is not fatal. The coarse mask is still encoded and
                         // returned.
-                        LogManager.Log(LogLevel.Warning, "[ClickSeg] Focus refinement skipped due to pass failure: " + refineError);
+                        LogManager.Log(LogLevel.Warn, "[ClickSeg] Focus refinement skipped due to pass failure: " + refineError);
                     }
                 }
 
@@ -338,7 +338,7 @@ namespace GarraDex.Managers
                 else
                 {
                     // A null path means none of the refine candidates exist.
-                    LogManager.Log(LogLevel.Warning, "[ClickSeg] Refine ONNX model not found at '" + refineModelPath + "'. Running coarse-only.");
+                    LogManager.Log(LogLevel.Warn, "[ClickSeg] Refine ONNX model not found at '" + refineModelPath + "'. Running coarse-only.");
                 }
             }
         }

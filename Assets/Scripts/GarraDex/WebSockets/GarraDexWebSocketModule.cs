@@ -97,7 +97,7 @@ namespace GarraDex.WebSockets
 
         protected override async Task OnMessageReceivedAsync(IWebSocketContext context, byte[] buffer, IWebSocketReceiveResult result)
         {
-            if (result.MessageType != 0)
+            if (result.MessageType != (int)System.Net.WebSockets.WebSocketMessageType.Text)
             {
                 return;
             }
