@@ -374,8 +374,8 @@ namespace GarraDex.Managers
             var sourceHeight = mat.rows();
             // IMREAD_COLOR always yields 3 channels in BGR order, hence width*height*3 bytes.
             // ReadRgb swaps them back to RGB.
-            var rgba = new byte[sourceWidth * sourceHeight * 3];
-            mat.get(0, 0, rgba);
+            var bgr = new byte[sourceWidth * sourceHeight * 3];
+            mat.get(0, 0, bgr);
 
             byte[] previousMaskPixels = null;
             var maskWidth = 0;
@@ -396,7 +396,7 @@ namespace GarraDex.Managers
                     {
                         var dstIndex = y * ModelSize + x;
 
-                        var (r, g, b) = SampleRgbAlignCorners(rgba, sourceWidth, sourceHeight, x, y, ModelSize, ModelSize);
+                        var (r, g, b) = SampleRgbAlignCorners(bgr, sourceWidth, sourceHeight, x, y, ModelSize, ModelSize);
                         data[dstIndex] = r;
                         data[pixelCount + dstIndex] = g;
                         data[pixelCount * 2 + dstIndex] = b;
@@ -622,8 +622,8 @@ namespace GarraDex.Managers
                 var roi = new OpenCVForUnity.CoreModule.Rect(clamped.x, clamped.y, clamped.width, clamped.height);
                 using (var cropMat = new Mat(mat, roi))
                 {
-                    var rgba = new byte[cropMat.rows() * cropMat.cols() * 3];
-                    cropMat.get(0, 0, rgba);
+                    var bgr = new byte[cropMat.rows() * cropMat.cols() * 3];
+                    cropMat.get(0, 0, bgr);
 
                     var pixelCount = ModelSize * ModelSize;
                     var data = new float[pixelCount * 3];
@@ -633,7 +633,7 @@ namespace GarraDex.Managers
                         {
                             var dstIndex = y * ModelSize + x;
                             var (r, g, b) = SampleRgbAlignCorners(
-                                rgba,
+                                bgr,
                                 cropMat.cols(),
                                 cropMat.rows(),
                                 x,
@@ -664,8 +664,8 @@ namespace GarraDex.Managers
         /// </summary>
         private static DenseTensor<float> BuildRefineRoiTensor((int x, int y, int width, int height) focusCrop, int fullWidth, int fullHeight)
         {
-            var scaleX = 256f / Math.Max(1, fullWidth);
-            var scaleY = 256f / Math.Max(1, fullHeight);
+            var scaleX = (float)ModelSize / Math.Max(1, fullWidth);
+            var scaleY = (float)ModelSize / Math.Max(1, fullHeight);
             var x1 = focusCrop.x * scaleX;
             var y1 = focusCrop.y * scaleY;
             var x2 = (focusCrop.x + focusCrop.width) * scaleX;
@@ -894,11 +894,11 @@ namespace GarraDex.Managers
             var centerX = bounds.x + (bounds.width * 0.5f);
             var centerY = bounds.y + (bounds.height * 0.5f);
             // Size is rounded and kept at least 1. The centre stays fixed, up to rounding.
-            var width2 = Mathf.Max(1, Mathf.RoundToInt(bounds.width * ratio));
-            var height2 = Mathf.Max(1, Mathf.RoundToInt(bounds.height * ratio));
-            var x = Mathf.RoundToInt(centerX - (width2 * 0.5f));
-            var y = Mathf.RoundToInt(centerY - (height2 * 0.5f));
-            return ClampCropRect((x, y, width2, height2), width, height);
+            var expandedWidth = Mathf.Max(1, Mathf.RoundToInt(bounds.width * ratio));
+            var expandedHeight = Mathf.Max(1, Mathf.RoundToInt(bounds.height * ratio));
+            var x = Mathf.RoundToInt(centerX - (expandedWidth * 0.5f));
+            var y = Mathf.RoundToInt(centerY - (expandedHeight * 0.5f));
+            return ClampCropRect((x, y, expandedWidth, expandedHeight), width, height);
         }
 
         private static (int x, int y, int width, int height) EnsureMinimumSize(
@@ -984,7 +984,7 @@ namespace GarraDex.Managers
             // The "most recent" entries are those with the highest index, because BuildPrompts
             // assigns indices in insertion order and Where keeps that order.
             var positives = prompts.Where(p => p.isPositive).ToList();
-            var negatives = prompts.Where(p => p.isPositive == false).ToList();
+            var negatives = prompts.Where(p => !p.isPositive).ToList();
             if (positives.Count > MaxPointsPerClass || negatives.Count > MaxPointsPerClass)
             {
                 LogManager.Log(
@@ -1007,12 +1007,12 @@ namespace GarraDex.Managers
                 var p = positives[i];
                 var canvasY = ScaleCoord(p.y, height);
                 var canvasX = ScaleCoord(p.x, width);
-                var o = i * 3;
+                var rowOffset = i * 3;
                 // Each row holds y first, then x, then the order value. Slots with no prompt stay
                 // at -1.
-                points[o] = canvasY;
-                points[o + 1] = canvasX;
-                points[o + 2] = globalPromptIndex.TryGetValue(p.index, out var globalIdx) ? globalIdx : 0;
+                points[rowOffset] = canvasY;
+                points[rowOffset + 1] = canvasX;
+                points[rowOffset + 2] = globalPromptIndex.TryGetValue(p.index, out var globalIdx) ? globalIdx : 0;
             }
 
             for (var i = 0; i < negatives.Count; i++)
@@ -1021,10 +1021,10 @@ namespace GarraDex.Managers
                 var canvasY = ScaleCoord(p.y, height);
                 var canvasX = ScaleCoord(p.x, width);
                 // Negatives start at row 24, whatever the number of positives.
-                var o = (MaxPointsPerClass + i) * 3;
-                points[o] = canvasY;
-                points[o + 1] = canvasX;
-                points[o + 2] = globalPromptIndex.TryGetValue(p.index, out var globalIdx) ? globalIdx : 0;
+                var rowOffset = (MaxPointsPerClass + i) * 3;
+                points[rowOffset] = canvasY;
+                points[rowOffset + 1] = canvasX;
+                points[rowOffset + 2] = globalPromptIndex.TryGetValue(p.index, out var globalIdx) ? globalIdx : 0;
             }
 
             // 48 rows, being 2 classes times 24 slots, each holding y, x and order.
@@ -1054,7 +1054,7 @@ namespace GarraDex.Managers
                 return 0f;
             }
 
-            return Mathf.Clamp(coord * (256f / size), 0f, 255f);
+            return Mathf.Clamp(coord * ((float)ModelSize / size), 0f, ModelSize - 1f);
         }
 
         private static (float r, float g, float b) SampleRgbAlignCorners(
@@ -1138,10 +1138,10 @@ namespace GarraDex.Managers
         private static (float r, float g, float b) ReadRgb(byte[] pixels, int width, int x, int y)
         {
             // Pixels are stored as BGR with 3 bytes each. Values are scaled into 0..1.
-            var o = (y * width + x) * 3;
-            var b = pixels[o] / 255f;
-            var g = pixels[o + 1] / 255f;
-            var r = pixels[o + 2] / 255f;
+            var pixelOffset = (y * width + x) * 3;
+            var b = pixels[pixelOffset] / 255f;
+            var g = pixels[pixelOffset + 1] / 255f;
+            var r = pixels[pixelOffset + 2] / 255f;
             return (r, g, b);
         }
 

@@ -161,10 +161,10 @@ namespace GarraDex.Managers
                 resized.get(y, 0, row);
                 for (var x = 0; x < InputSize; x++)
                 {
-                    var riCn = x * 3;
-                    var b = row[riCn] / 255f;
-                    var g = row[riCn + 1] / 255f;
-                    var r = row[riCn + 2] / 255f;
+                    var pixelOffset = x * 3;
+                    var b = row[pixelOffset] / 255f;
+                    var g = row[pixelOffset + 1] / 255f;
+                    var r = row[pixelOffset + 2] / 255f;
                     var index = y * InputSize + x;
                     // Per-channel normalisation with the mean and std above, in RGB order. For
                     // example, a red byte of 255 gives (1 - 0.485) / 0.229 ≈ 2.249.

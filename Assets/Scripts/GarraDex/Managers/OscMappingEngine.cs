@@ -51,10 +51,10 @@ namespace GarraDex.Managers
                     // getContent may return null. Only transform targets read it, and they fall
                     // back to default values.
                     var content = getContent(target.contentId);
-                    var payload = BuildCommandPayload(target, oscValue, content);
-                    if (payload.command != null)
+                    var commandAndPayload = BuildCommandPayload(target, oscValue, content);
+                    if (commandAndPayload.command != null)
                     {
-                        execute(payload.command, payload.payload);
+                        execute(commandAndPayload.command, commandAndPayload.payload);
                     }
                 }
             }

@@ -135,7 +135,7 @@ namespace GarraDex.Managers
 
         private void OnOscDataReceived(Message message)
         {
-            _onMessage?.Invoke(message.address, (object[])message.values ?? Array.Empty<object>());
+            _onMessage?.Invoke(message.address, message.values ?? Array.Empty<object>());
         }
     }
 }
