@@ -21,7 +21,7 @@ public class ContentBase : MonoBehaviour
 
     protected MeshRenderer _meshRenderer;
     Material _ownMaterial;
-    Texture2D _rectFor;
+    Texture2D _rectUvTexture;
     Rect _rectUv;
 
     void Awake() => EnsureRenderer();
@@ -122,11 +122,11 @@ public class ContentBase : MonoBehaviour
         pos = size = Vector2.zero;
         var tex = MaskRef != null ? MaskRef.maskTexture : null;
         if (tex == null) return false;
-        if (_rectFor != tex)
+        if (_rectUvTexture != tex)
         {
             _rectUv = Mask.ComputeAabbUv(tex);
             if (_rectUv.width <= 0f || _rectUv.height <= 0f) _rectUv = new Rect(0f, 0f, 1f, 1f);
-            _rectFor = tex;
+            _rectUvTexture = tex;
         }
         pos = new Vector2(_rectUv.x * tex.width, _rectUv.y * tex.height);
         size = new Vector2(_rectUv.width * tex.width, _rectUv.height * tex.height);

@@ -9,17 +9,17 @@ public class ContentImage : ContentBase
     [Header("Image")]
     public Texture image;
     public string sourceId;
-    public void Init(string id, Mask mask, Texture im)
+    public void Init(string id, Mask mask, Texture texture)
     {
         base.Init(id, mask);
 
-        SetImage(im);
+        SetImage(texture);
     }
 
-    public void SetImage(Texture im)
+    public void SetImage(Texture texture)
     {
         // Assign & bind to shader
-        image = im;
+        image = texture;
         // Binding happens even for a null texture, so the shader slot follows the field.
         BindTextures(image);
     }

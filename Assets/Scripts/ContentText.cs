@@ -55,7 +55,7 @@ public class ContentText : ContentBase
             rtWidth = 1024,
             rtHeight = 512,
             filterMode = FilterMode.Bilinear,
-            clear = new Color(0, 0, 0, 0),
+            clear = Color.clear,
             padL = 16,
             padR = 16,
             padT = 16,
@@ -274,9 +274,9 @@ public class ContentText : ContentBase
         rtCam.cullingMask = 1 << _offscreenLayer;
 
         // Avoid render-stack asserts: the offscreen camera is not overlay
-        var offCam = rtCam.gameObject.GetComponent<UniversalAdditionalCameraData>();
-        if (!offCam) offCam = rtCam.gameObject.AddComponent<UniversalAdditionalCameraData>();
-        offCam.renderPostProcessing = false; // fine for pure UI/text
+        var cameraData = rtCam.gameObject.GetComponent<UniversalAdditionalCameraData>();
+        if (!cameraData) cameraData = rtCam.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        cameraData.renderPostProcessing = false; // fine for pure UI/text
 
         // Canvas + TMP
         var canvasGO = new GameObject("__TextRT_Canvas");

@@ -249,8 +249,7 @@ public class Mask : MonoBehaviour
     {
         if (sQuad) return sQuad;
 
-        var m = new Mesh { name = "Garradex_UnitQuad" };
-        sQuad = m;
+        sQuad = new Mesh { name = "Garradex_UnitQuad" };
         sQuad.SetVertices(new Vector3[]
         {
             new Vector3(-0.5f,-0.5f,0), new Vector3(0.5f,-0.5f,0),

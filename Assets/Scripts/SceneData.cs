@@ -24,7 +24,6 @@ public class SceneData
     {
         // A new generator is made on every call; call after UpdateScanTextures so the inputs are
         // set.
-        AuxiliaryImageGenerator auxImageGenerator = new AuxiliaryImageGenerator(true);
-        auxImages = auxImageGenerator.Generate(scanTexture, depthTexture);
+        auxImages = new AuxiliaryImageGenerator(true).Generate(scanTexture, depthTexture);
     }
 }
