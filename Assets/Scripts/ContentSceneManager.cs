@@ -51,7 +51,7 @@ public class ContentSceneManager : MonoBehaviour
         // ids are reused.
         int idx = _nextGroup++;
         var go = new GameObject($"Mask_{id}_{idx}");
-        go.transform.SetParent(this.transform, false);
+        go.transform.SetParent(transform, false);
 
         var mask = go.AddComponent<Mask>();
         mask.Init(id, maskImage, idx, maskShader, targetCamera);

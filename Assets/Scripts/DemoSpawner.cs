@@ -35,8 +35,8 @@ public class DemoSpawner : MonoBehaviour
         // routes it to video content.
         var imageA = mediaItems.FirstOrDefault(m => string.Equals(m.mediaType, "image", System.StringComparison.OrdinalIgnoreCase))
                      ?? mediaItems.FirstOrDefault();
-        // Skip(1) skips the first list item, not the first image, so imageC1 can equal imageA.
-        var imageC1 = mediaItems.Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "image", System.StringComparison.OrdinalIgnoreCase))
+        // Skip(1) skips the first list item, not the first image, so imageC2 can equal imageA.
+        var imageC2 = mediaItems.Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "image", System.StringComparison.OrdinalIgnoreCase))
                       ?? imageA;
         var videoB = mediaItems.FirstOrDefault(m => string.Equals(m.mediaType, "video", System.StringComparison.OrdinalIgnoreCase));
         var videoExtra = mediaItems.SkipWhile(m => m != videoB).Skip(1).FirstOrDefault(m => string.Equals(m.mediaType, "video", System.StringComparison.OrdinalIgnoreCase))
@@ -80,9 +80,9 @@ public class DemoSpawner : MonoBehaviour
         {
             AddMediaContent("content_img_c1", "mask_c", imageA);
         }
-        if (imageC1 != null)
+        if (imageC2 != null)
         {
-            AddMediaContent("content_img_c2", "mask_c", imageC1);
+            AddMediaContent("content_img_c2", "mask_c", imageC2);
         }
 
         // Mask D: corner rect

@@ -184,7 +184,7 @@ public sealed partial class GarraDexApi
     public CommandResult MediaSetSampling(MediaSetSamplingRequest request)
     {
         if (!TryGetContent<ContentBase>(request?.id, out var dto, out var content, out var error)) return error;
-        if (!(dto is MediaItemDto media)) return CommandResult.Fail($"Content '{request.id}' is not media content.");
+        if (dto is not MediaItemDto media) return CommandResult.Fail($"Content '{request.id}' is not media content.");
         media.sampling = request.sampling;
         // Video plays from its file and keeps its own sampling, as ProjectApplier does.
         if (content is ContentImage image && image.image) image.image.filterMode = SamplingFilter(request.sampling);
@@ -332,7 +332,7 @@ public sealed partial class GarraDexApi
                 ShaderPropertyType.Vector => new[] { v.x, v.y, v.z, v.w },
                 ShaderPropertyType.Texture => material.GetTexture(name)?.name,
                 ShaderPropertyType.Int => material.GetInteger(name),
-                _ => (object)material.GetFloat(name)
+                _ => material.GetFloat(name)
             };
             described.Add(new { name, type = type.ToString().ToLowerInvariant(), description = shader.GetPropertyDescription(i), value });
         }

@@ -138,7 +138,7 @@ public sealed partial class GarraDexApi
         int height = request.imageHeight ?? 0;
         if (width <= 0 || height <= 0)
         {
-            Texture2D scan = DecodeScanTexture(scanBytes);
+            Texture2D scan = DecodeTexture(scanBytes);
             if (scan == null) return CommandResult.Fail("Scan image could not be decoded.");
             width = scan.width;
             height = scan.height;
@@ -220,7 +220,7 @@ public sealed partial class GarraDexApi
 
     private static Texture2D LoadAssetTexture(AssetRefDto asset)
     {
-        return DecodeScanTexture(ReadStoredAssetBytes(asset?.id));
+        return DecodeTexture(ReadStoredAssetBytes(asset?.id));
     }
 
     private static byte[] ReadStoredAssetBytes(string assetId)

@@ -16,7 +16,7 @@ public sealed partial class GarraDexApi
             return CommandResult.Fail("Missing scan bytes.");
         }
 
-        Texture2D scanTexture = DecodeScanTexture(scanBytes);
+        Texture2D scanTexture = DecodeTexture(scanBytes);
         if (scanTexture == null)
         {
             return CommandResult.Fail("Scan image could not be decoded.");
@@ -33,7 +33,7 @@ public sealed partial class GarraDexApi
         ScanAutoMaskStore.Instance.InvalidateAll();
 
         // Depth that is missing or can't be decoded (e.g. raw data) is replaced by a flat black one.
-        Texture2D depthTexture = DecodeScanTexture(depthBytes) ?? ProjectApplier.CreateFlatDepth(scanTexture.width, scanTexture.height);
+        Texture2D depthTexture = DecodeTexture(depthBytes) ?? ProjectApplier.CreateFlatDepth(scanTexture.width, scanTexture.height);
         ProjectApplier.GetOrCreateSceneManager()?.UpdateScanData(scanTexture, depthTexture);
 
         ProjectDto project = _state.BuildProjectDto();
@@ -165,7 +165,7 @@ public sealed partial class GarraDexApi
             return false;
         }
 
-        Texture2D depth = DecodeScanTexture(File.ReadAllBytes(path));
+        Texture2D depth = DecodeTexture(File.ReadAllBytes(path));
         if (depth == null)
         {
             return false;
@@ -184,7 +184,7 @@ public sealed partial class GarraDexApi
         return ScanStore.Instance.GetScanInfo()?.scan?.hash;
     }
 
-    private static Texture2D DecodeScanTexture(byte[] bytes)
+    private static Texture2D DecodeTexture(byte[] bytes)
     {
         if (bytes == null || bytes.Length == 0)
         {

@@ -44,7 +44,7 @@ public static class ProjectApplier
 
         // Built before ClearAll and shared by every background mask that has no usable raster, so
         // there is one allocation per apply.
-        Texture2D backgroundMask = CreateBackgroundFallbackMask(project, scanTexture);
+        Texture2D backgroundFallbackTexture = CreateBackgroundFallbackMask(project, scanTexture);
 
         // Clear existing scene state
         sceneManager.ClearAll();
@@ -53,7 +53,7 @@ public static class ProjectApplier
         // then throws on maskDto.id in the warning.
         foreach (MaskDto maskDto in project.masks)
         {
-            Texture2D maskTexture = LoadMaskTexture(maskDto, backgroundMask);
+            Texture2D maskTexture = LoadMaskTexture(maskDto, backgroundFallbackTexture);
             if (maskTexture == null)
             {
                 Debug.LogWarning($"[ProjectApplier] Mask '{maskDto.id}' missing raster mask, skipping.");
@@ -62,7 +62,7 @@ public static class ProjectApplier
 
             Mask mask = sceneManager.AddMask(maskDto.id, maskTexture);
             // The mask keeps its own distance field, so a raster loaded for it is released.
-            if (maskTexture != backgroundMask) UnityEngine.Object.Destroy(maskTexture);
+            if (maskTexture != backgroundFallbackTexture) UnityEngine.Object.Destroy(maskTexture);
             ApplyMaskSettings(mask, maskDto);
 
             // A null contents list on a mask throws, leaving the scene partly rebuilt.
@@ -73,7 +73,7 @@ public static class ProjectApplier
         }
 
         // The shared fallback is released too, once every mask has made its distance field.
-        UnityEngine.Object.Destroy(backgroundMask);
+        UnityEngine.Object.Destroy(backgroundFallbackTexture);
 
         // Ordering is refreshed once after every content exists, rather than after each content
         // add.

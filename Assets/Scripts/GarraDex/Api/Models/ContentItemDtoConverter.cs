@@ -71,8 +71,7 @@ namespace GarraDex.Api.Models
                 }
             }
 
-            JToken t = JToken.FromObject(value, innerSerializer);
-            t.WriteTo(writer);
+            JToken.FromObject(value, innerSerializer).WriteTo(writer);
         }
 
         private sealed class ContentItemWriteResolver : DefaultContractResolver
